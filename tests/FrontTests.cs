@@ -1,35 +1,20 @@
-using System.IO;
 using System.Linq;
-using FrontHost;
 using Resto.Front.Api.IdramPlugin.Properties;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using static IdramPlugin.Tests.IdramFixture;
 
 namespace IdramPlugin.Tests
 {
+    [Collection("Idram")]
     public class FrontTests
     {
-        public FrontTests()
-        {
-            // Nothing listens here: the plug-in's calls to Idram fail to connect.
-            Settings.Default["qr_server"] = Settings.Default["cashlink_server"] = "http://localhost:9/";
-        }
-
-        internal static (Front front, string output) Run(string commands)
-        {
-            var output = new StringWriter();
-            var front = new Front(new StringReader(commands), output);
-            front.Start();
-            front.Run();
-            return (front, output.ToString());
-        }
-
         [Fact]
-        public void StartRegistersTheThreePaymentSystems()
+        public void StartRegistersThePaymentSystemsAndKeepsTheLocalId()
         {
-            var (front, _) = Run("");
+            Settings.Default.localId = "";
+            var (front, _) = Start();
 
+            Assert.NotEmpty(Settings.Default.localId);
             Assert.Equal(new[] { "Idram", "IdramCashlink", "IdramCashback" },
                 front.PaymentTypes.Select(type => type.Processor.PaymentSystemKey));
             front.Plugin.Dispose();
@@ -37,35 +22,64 @@ namespace IdramPlugin.Tests
         }
 
         [Fact]
-        public void IdramPaymentTakesTheOrderSum()
+        public void IdramQrPaymentIsAccepted()
         {
-            var (front, _) = Run("order 1500\nadd IdramCashlink\nadd Idram\n");
+            var (front, output) = Start();
+            Run(front, output, "order 1500\n");
+            Customer("PayQr", new { detail = front.Order.Id.ToString(), amount = 1500, memberCode = "M-77" });
 
-            Assert.Equal(1500m, front.Order.Items.Single(item => item.Type.Name == "Idram").Sum);
+            Run(front, output, "add Idram\npay\n");
+
+            var item = front.Order.Items.Single();
+            Assert.Equal(("Idram", 1500m, true), (item.Type.Name, item.Sum, item.IsPaid));
+            Assert.Equal("M-77", front.Order.ExternalData["Resto.Front.PartnerTech"]);
         }
 
         [Fact]
-        public void IdramReturnPassesOnlyWhereEnabled()
+        public void IdramQrPaymentIsRefused()
         {
-            Settings.Default["enable_return"] = false;
-            var (refused, output) = Run("order 1500\nadd Idram\npay\nreturn\n");
-            Settings.Default["enable_return"] = true;
-            var (returned, _) = Run("order 1500\nadd Idram\npay\nreturn\n");
-            Settings.Default["enable_return"] = false;
+            var (front, output) = Start();
+            Run(front, output, "order 1500\n");
+            Customer("PayQr", new { detail = front.Order.Id.ToString(), amount = 1000, memberCode = "M-77" });
 
-            Assert.Contains("Not supprted", output);
-            Assert.True(refused.Order.Items.Single().IsPaid);
-            Assert.False(returned.Order.Items.Single().IsPaid);
+            Assert.Contains("Payment not accepted", Run(front, output, "add Idram\n"));
+            Assert.Empty(front.Order.Items);
+            Assert.Contains("Transaction not found", Run(front, output, "order 1500\nadd Idram\n"));
+            Assert.Empty(front.Order.Items);
+        }
+
+        [Fact]
+        public void IdramItemTakesTheOrderSumAndReturnsOnlyWhereEnabled()
+        {
+            var (front, output) = Start();
+            Run(front, output, "order 1500\nadd IdramCashlink\n");
+            Customer("PayQr", new { detail = front.Order.Id.ToString(), amount = 1500, memberCode = "M-77" });
+            Run(front, output, "add Idram\n");
+            var idram = front.Order.Items.Single(item => item.Type.Name == "Idram");
+            Assert.Equal(1500m, idram.Sum);
+
+            idram.IsPaid = true;
+            Settings.Default["enable_return"] = false;
+            Assert.Contains("Not supprted", Run(front, output, "return\n"));
+            Assert.True(idram.IsPaid);
+            Settings.Default["enable_return"] = true;
+            Run(front, output, "return\n");
+            Settings.Default["enable_return"] = false;
+            Assert.False(idram.IsPaid);
         }
 
         [Fact]
         public void CashbackCardEndsOnTheOrder()
         {
-            var (front, output) = Run("order 1500\nadd IdramCashback\n7001002003\nadd IdramCashback\n\n");
+            var (front, output) = Start();
 
+            Run(front, output, "order 1500\nadd IdramCashback\n7001002003\n");
             Assert.Equal("7001002003", front.Order.ExternalData["Resto.Front.PartnerTech"]);
             Assert.Empty(front.Order.Items);
-            Assert.Contains("Cancelled", output);
+
+            Assert.Contains("Cancelled", Run(front, output, "add IdramCashback\n\n"));
+            Assert.Equal("7001002003", front.Order.ExternalData.Single().Value);
+            Assert.Empty(front.Order.Items);
         }
     }
 }

@@ -19,13 +19,12 @@ namespace FrontHost
 {
     public class Front : IOperationService, IViewManager, ILog
     {
-        private readonly TextReader input;
         private readonly TextWriter output;
+        private TextReader input;
         private readonly Dictionary<Guid, Order> orders = new Dictionary<Guid, Order>();
 
-        public Front(TextReader input, TextWriter output)
+        public Front(TextWriter output)
         {
-            this.input = input;
             this.output = output;
         }
 
@@ -35,9 +34,10 @@ namespace FrontHost
 
         public static void Main()
         {
-            var front = new Front(Console.In, Console.Out);
+            var front = new Front(Console.Out);
             front.Start();
-            front.Run();
+            Console.WriteLine("Commands: order SUM, add KEY, pay, return, refund KEY SUM");
+            front.Run(Console.In);
             front.Plugin.Dispose();
         }
 
@@ -48,9 +48,9 @@ namespace FrontHost
             Plugin = new IdramPlugin();
         }
 
-        public void Run()
+        public void Run(TextReader input)
         {
-            output.WriteLine("Commands: order SUM, add KEY, pay, return, refund KEY SUM");
+            this.input = input;
             for (string line; (line = input.ReadLine()) != null;)
             {
                 try
