@@ -2,7 +2,6 @@
 // dialogs, as the Idram plug-in calls them. Declarations only; stubs/FrontHost implements them.
 using System;
 using System.Collections.Generic;
-using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Editors.Stubs;
