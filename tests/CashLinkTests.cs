@@ -62,10 +62,17 @@ namespace IdramPlugin.Tests
             Assert.Contains("RefreshToken", output.ToString());
             Assert.NotEqual(first, Settings.Default.jwt_token);
 
+            Settings.Default.refresh_token = "revoked";
+            Settings.Default.token_valid_time = DateTime.Now.AddMinutes(-1);
+            Idram.GetClientInfo(out error);
+            Assert.Null(error);
+
             Settings.Default.jwt_token = "unknown";
             Idram.GetClientInfo(out error);
+            Idram.SaveOrderAmount("1", 1500m, out var saveError);
             Settings.Default.jwt_token = "";
-            Assert.Equal("Unauthorized", error);
+            Assert.Contains("(401) Unauthorized", error);
+            Assert.Contains("(401) Unauthorized", saveError);
         }
 
         [Fact]

@@ -46,6 +46,13 @@ namespace IdramPlugin.Tests
             Assert.Empty(front.Order.Items);
             Assert.Contains("Transaction not found", Run(front, output, "order 1500\nadd Idram\n"));
             Assert.Empty(front.Order.Items);
+
+            var qrServer = Settings.Default.qr_server;
+            Settings.Default["qr_server"] = qrServer + "/missing";
+            var refused = Run(front, output, "add Idram\n");
+            Settings.Default["qr_server"] = qrServer;
+            Assert.Contains("(401) Unauthorized", refused);
+            Assert.Empty(front.Order.Items);
         }
 
         [Fact]

@@ -72,6 +72,7 @@ namespace Resto.Front.Api.IdramPlugin
 
                     throw new PaymentActionFailedException("Payment not accepted");
                 }
+                throw new PaymentActionFailedException("Transaction not found");
             }
             catch (WebException e)
             {
@@ -88,7 +89,7 @@ namespace Resto.Front.Api.IdramPlugin
                     }
                 }
                
-                return;
+                throw new PaymentActionFailedException(e.Message);
             }
             catch (PaymentActionFailedException e)
             {

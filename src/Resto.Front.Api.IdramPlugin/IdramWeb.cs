@@ -17,7 +17,16 @@ namespace Resto.Front.Api.IdramPlugin
                 if (string.IsNullOrEmpty(Settings.Default.jwt_token)||DateTime.Now>Settings.Default.token_valid_time)
                 {
                     if (!string.IsNullOrEmpty(Settings.Default.refresh_token))
-                        return RefreshToken();
+                    {
+                        try
+                        {
+                            return RefreshToken();
+                        }
+                        catch (WebException e)
+                        {
+                            PluginContext.Log.Info(e.Message);
+                        }
+                    }
                     return InitToken();
                 }
                 return Settings.Default.jwt_token;
@@ -97,7 +106,7 @@ namespace Resto.Front.Api.IdramPlugin
                 {
                     var errorText = new StreamReader(stream).ReadToEnd();
                     PluginContext.Log.Info(errorText);
-                    error = errorText;
+                    error = string.IsNullOrEmpty(errorText) ? e.Message : errorText;
                     return null;
                 }
                  PluginContext.Log.Info(e.ToString());
@@ -141,7 +150,7 @@ namespace Resto.Front.Api.IdramPlugin
                 {
                     var errorText = new StreamReader(stream).ReadToEnd();
                     PluginContext.Log.Info(errorText);
-                    error = errorText;
+                    error = string.IsNullOrEmpty(errorText) ? e.Message : errorText;
                     return null;
                 }
                 PluginContext.Log.Info(e.ToString());

@@ -97,7 +97,7 @@ namespace IdramServer
             {
                 case "/qr":
                     qrTransactions.TryGetValue((string)json["Detail"] ?? "", out var paid);
-                    return (200, new { Result = paid ?? new List<object>(), OpCode = 0, OpDesc = "OK" });
+                    return (200, new { Result = paid, OpCode = 0, OpDesc = "OK" });
                 case "/connect/token":
                     return Token(HttpUtility.ParseQueryString(body));
                 case "/Integration/GetServerId":
@@ -131,7 +131,7 @@ namespace IdramServer
 
             var authorization = request.Headers["Authorization"] ?? "";
             if (!authorization.StartsWith("Bearer ") || !accessTokens.Contains(authorization.Substring(7)))
-                return (401, "Unauthorized");
+                return (401, "");
             switch (request.Url.AbsolutePath)
             {
                 case "/Integration/GetClientInfo":
