@@ -39,18 +39,18 @@ namespace Resto.Front.Api.IdramPlugin
             var order = PluginContext.Operations.GetOrderById(orderId);
             var session = operations.CreateEditSession();
 
-            var cardType = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
-            if (cardType != null)
+            var item = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
+            if (item != null)
             {
                 if (sum == 0)
                 {
-                    PluginContext.Log.InfoFormat("Delete type {0}", cardType.Type.Name);
-                    session.DeletePaymentItem(cardType, order);
+                    PluginContext.Log.InfoFormat("Delete type {0}", item.Type.Name);
+                    session.DeletePaymentItem(item, order);
                 }
                 else
                 {
-                    PluginContext.Log.InfoFormat("Change type {0}", cardType.Type.Name);
-                    session.ChangePaymentItemSum(sum, min, max, cardType, order);
+                    PluginContext.Log.InfoFormat("Change type {0}", item.Type.Name);
+                    session.ChangePaymentItemSum(sum, min, max, item, order);
                 }
                 operations.SubmitChanges(operations.AuthenticateByPin("PIN_PLACEHOLDER"), session);
             }
@@ -72,7 +72,7 @@ namespace Resto.Front.Api.IdramPlugin
             return false;
         }
 
-        public void Pay(Decimal sum, IOrder order, IPaymentItem piem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operations, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
+        public void Pay(Decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operations, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
             WaitWindow wait_window = null;
             try
@@ -199,8 +199,8 @@ namespace Resto.Front.Api.IdramPlugin
                     Stream input_stream = e.Response.GetResponseStream();
                     if (input_stream != null)
                     {
-                        string text_request = new StreamReader(input_stream).ReadToEnd();
-                        PluginContext.Log.Error(text_request);
+                        string errorText = new StreamReader(input_stream).ReadToEnd();
+                        PluginContext.Log.Error(errorText);
                     }
                 }
                 throw new PaymentActionFailedException(e.Message);
@@ -272,7 +272,7 @@ namespace Resto.Front.Api.IdramPlugin
         {
         }
 
-        public void PaySilently(decimal sum, IOrder order, IPaymentItem piem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
+        public void PaySilently(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
         {
             throw new NotImplementedException();
         }
@@ -289,9 +289,9 @@ namespace Resto.Front.Api.IdramPlugin
 
         public void ReturnPaymentWithoutOrder(decimal sum, Guid? orderId, Guid paymentTypeId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager)
         {
-            var idramsTryId = viewManager.ShowKeyboard("Enter idramTransactionId", "", true);
+            var idramTransactionId = viewManager.ShowKeyboard("Enter idramTransactionId", "", true);
 
-            if (idramsTryId == null)
+            if (idramTransactionId == null)
             {
                 throw new PaymentActionFailedException("No data for refund");
             }
@@ -299,7 +299,7 @@ namespace Resto.Front.Api.IdramPlugin
             {
                 Thread.Sleep(Properties.Settings.Default.refund_retry_interval);
                 string answer;
-                var result = Idram.Refund(idramsTryId, sum, out answer);
+                var result = Idram.Refund(idramTransactionId, sum, out answer);
                 if (!string.IsNullOrEmpty(answer))
                 {
                     throw new PaymentActionFailedException(answer);

@@ -54,9 +54,9 @@ namespace Resto.Front.Api.IdramPlugin
                     Stream input_stream = e.Response.GetResponseStream();
                     if (input_stream != null)
                     {
-                        string text_request = new StreamReader(input_stream).ReadToEnd();
-                        PluginContext.Log.Error(text_request);
-                        throw new PaymentActionFailedException(text_request);
+                        string errorText = new StreamReader(input_stream).ReadToEnd();
+                        PluginContext.Log.Error(errorText);
+                        throw new PaymentActionFailedException(errorText);
                     }
                 }
                 throw new PaymentActionFailedException(e.Message);
@@ -102,18 +102,18 @@ namespace Resto.Front.Api.IdramPlugin
             var order = PluginContext.Operations.GetOrderById(orderId);
             var session = operations.CreateEditSession();
 
-            var cardType = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
-            if (cardType != null)
+            var item = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
+            if (item != null)
             {
                 if (sum == 0)
                 {
-                    PluginContext.Log.InfoFormat("Delete type {0}", cardType.Type.Name);
-                    session.DeletePaymentItem(cardType, order);
+                    PluginContext.Log.InfoFormat("Delete type {0}", item.Type.Name);
+                    session.DeletePaymentItem(item, order);
                 }
                 else
                 {
-                    PluginContext.Log.InfoFormat("Change type {0}", cardType.Type.Name);
-                    session.ChangePaymentItemSum(sum, min, max, cardType, order);
+                    PluginContext.Log.InfoFormat("Change type {0}", item.Type.Name);
+                    session.ChangePaymentItemSum(sum, min, max, item, order);
                 }
                 operations.SubmitChanges(operations.AuthenticateByPin("PIN_PLACEHOLDER"), session);
             }
@@ -131,7 +131,7 @@ namespace Resto.Front.Api.IdramPlugin
             return true;
         }
 
-        public void Pay(Decimal sum, IOrder order, IPaymentItem piem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operations, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
+        public void Pay(Decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operations, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
             throw new PaymentActionFailedException("Payment not supported");
         }
@@ -150,7 +150,7 @@ namespace Resto.Front.Api.IdramPlugin
             throw new NotImplementedException();
         }
 
-        public void PaySilently(decimal sum, IOrder order, IPaymentItem piem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
+        public void PaySilently(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
         {
             throw new NotImplementedException();
         }

@@ -59,8 +59,8 @@ namespace Resto.Front.Api.IdramPlugin
                     {
                         
                         var sum = decimal.Parse(findTransaction?.DEBIT ?? "0", CultureInfo.InvariantCulture);
-                        var orderSum = PluginContext.Operations.GetOrderById(orderId);
-                        if (sum == orderSum.ResultSum)
+                        var order = PluginContext.Operations.GetOrderById(orderId);
+                        if (sum == order.ResultSum)
                         {
                             PluginContext.Log.Info("Success");
                             if (findTransaction.MEMBER_CODE != null)
@@ -169,7 +169,7 @@ namespace Resto.Front.Api.IdramPlugin
             return true;
         }
 
-        public void Pay(decimal sum, Data.Orders.IOrder order, Data.Payments.IPaymentItem piem, Guid transactionId,
+        public void Pay(decimal sum, Data.Orders.IOrder order, Data.Payments.IPaymentItem paymentItem, Guid transactionId,
             Data.Organization.IPointOfSale pointOfSale, IUser cashier, IOperationService operations,
             IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
@@ -228,7 +228,7 @@ namespace Resto.Front.Api.IdramPlugin
             throw new NotSupportedException();
         }
 
-        public void PaySilently(decimal sum, Data.Orders.IOrder order, Data.Payments.IPaymentItem piem, Guid transactionId,
+        public void PaySilently(decimal sum, Data.Orders.IOrder order, Data.Payments.IPaymentItem paymentItem, Guid transactionId,
             Data.Organization.IPointOfSale pointOfSale, IUser cashier,
             IReceiptPrinter printer, IPaymentDataContext context)
         {

@@ -265,10 +265,10 @@ namespace Resto.Front.Api.IdramPlugin
     {
         public bool succeeded { get; set; }
         public string message { get; set; }
-        public CheckPaymenttValue value { get; set; }
+        public CheckPaymentValue value { get; set; }
     }
 
-    public class CheckPaymenttValue
+    public class CheckPaymentValue
     {
         public int paymentStatusId { get; set; }
         public string docId { get; set; }
