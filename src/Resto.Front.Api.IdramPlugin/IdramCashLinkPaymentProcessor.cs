@@ -119,7 +119,7 @@ namespace Resto.Front.Api.IdramPlugin
                 {
                     throw new PaymentActionFailedException("Клиент не обнаружен.Пожалуйста, убедитесь, что клиент сканировал QR - код.");
                 }
-                var saveOrder = Idram.SaveOrderAmount(client_info.value.docId.ToString() ?? "", sum, out answer);
+                var saveOrder = Idram.SaveOrderAmount(client_info.value.docId.ToString(), sum, out answer);
                 if (!string.IsNullOrEmpty(answer))
                 {
                     throw new PaymentActionFailedException(answer);
@@ -152,11 +152,11 @@ namespace Resto.Front.Api.IdramPlugin
                     {
                         if (cancel)
                         {
-                            Idram.CancelOperation(client_info.value.docId.ToString() ?? "", order.Id.ToString(), out answer);
+                            Idram.CancelOperation(client_info.value.docId.ToString(), order.Id.ToString(), out answer);
                             throw new PaymentActionCancelledException();
                         }
                         Thread.Sleep(Properties.Settings.Default.check_interval);
-                        CheckPaymentResponse payment = Idram.CheckPayment(client_info.value.docId.ToString() ?? "", out answer);
+                        CheckPaymentResponse payment = Idram.CheckPayment(client_info.value.docId.ToString(), out answer);
                         if (!string.IsNullOrEmpty(answer))
                         {
                             throw new PaymentActionFailedException(answer);
@@ -184,11 +184,11 @@ namespace Resto.Front.Api.IdramPlugin
                         cancel = false;
                     } else
                     {
-                        Idram.CancelOperation(client_info.value.docId.ToString() ?? "", order.Id.ToString(), out answer);
+                        Idram.CancelOperation(client_info.value.docId.ToString(), order.Id.ToString(), out answer);
                         throw new PaymentActionCancelledException();
                     }
                 } while (!cancel);
-                Idram.CancelOperation(client_info.value.docId.ToString() ?? "", order.Id.ToString(), out answer);
+                Idram.CancelOperation(client_info.value.docId.ToString(), order.Id.ToString(), out answer);
                 throw new PaymentActionCancelledException();
             }
             catch (WebException e)

@@ -55,10 +55,10 @@ namespace Resto.Front.Api.IdramPlugin
                     var findTransaction = qrResponse.Result.FirstOrDefault(a => a.SRC_STATUS == "0");
                     if (findTransaction == null)
                         throw new PaymentActionFailedException("Transaction not found");
-                    if (findTransaction?.SRC_STATUS == "0")
+                    if (findTransaction.SRC_STATUS == "0")
                     {
                         
-                        var sum = decimal.Parse(findTransaction?.DEBIT ?? "0", CultureInfo.InvariantCulture);
+                        var sum = decimal.Parse(findTransaction.DEBIT ?? "0", CultureInfo.InvariantCulture);
                         var order = PluginContext.Operations.GetOrderById(orderId);
                         if (sum == order.ResultSum)
                         {
